@@ -1,0 +1,7 @@
+namespace Informer.Core.Dto
+{ 
+    public class AdminRoleDto
+    {
+        public bool IsAdminResult { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Informer.Core.Dto
+{ 
+    public class GetActivities
+    {
+        public GetActivitiesResult[] GetActivitiesResult { get; set; }
+    }
+}

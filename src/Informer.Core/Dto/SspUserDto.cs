@@ -1,0 +1,7 @@
+namespace Informer.Core.Dto
+{ 
+    public class SspUserDto
+    {
+        public bool IsSspUserResult { get; set; }
+    }
+}

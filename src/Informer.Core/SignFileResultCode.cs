@@ -1,0 +1,11 @@
+namespace Informer.Core
+{
+    public enum SignFileResultCode
+    {
+        Success,
+        NotExistMainFile,
+        NotExistsCert,
+        NotRightsForCertStore,
+        SignError
+    }
+}
