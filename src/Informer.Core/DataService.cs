@@ -90,7 +90,7 @@ namespace Informer.Core
             };
             var request = Serialize(userDto);
             var getActivities = _bpmClient.GetActivities(request);
-            if (getActivities.Code == ResponseResultCode.Successful)
+            if (getActivities.Code == ResponseResultCode.Success)
             {
                 return ParseActivityResponse(getActivities.Response);
             }
@@ -99,7 +99,7 @@ namespace Informer.Core
             {
                 Reconnect();
                 getActivities = _bpmClient.GetActivities(request);
-                if (getActivities.Code == ResponseResultCode.Successful)
+                if (getActivities.Code == ResponseResultCode.Success)
                 {
                     return ParseActivityResponse(getActivities.Response);
                 }
@@ -186,7 +186,8 @@ namespace Informer.Core
                     Id = act.Id,
                     Title = act.Title,
                     StartDate = act.StartDate,
-                    DueDate = act.DueDate
+                    DueDate = act.DueDate,
+                    Status = act.Status
                 };
                 if (act.Owner != null)
                 {

@@ -117,7 +117,7 @@ namespace Informer.Core
                 }
                 while (_hubResponse == null);
                 var pattern = "https?://";
-                wsServiceUri = Regex.Replace(_dataService.UserSettings.WebSocketServiceUrl, pattern, match => match.Value.StartsWith("https://") ? "wss://" : "ws://") + "?id" + _hubResponse.connectionToken;                
+                wsServiceUri = Regex.Replace(_dataService.UserSettings.WebSocketServiceUrl, pattern, match => match.Value.StartsWith("https://") ? "wss://" : "ws://") + "?id=" + _hubResponse.connectionToken;                
             }
             
             foreach (Cookie cookie in cookieCollection)

@@ -12,7 +12,7 @@ namespace Informer.Core.Utils
         {
             using (var mem = new MemoryStream())
             {
-                var doc = new Document(PageSize.LETTER);
+                var doc = new Document(PageSize.Letter);
                 using (var pdfWriter = PdfWriter.GetInstance(doc, mem))
                 {
                     doc.Open();
@@ -34,7 +34,7 @@ namespace Informer.Core.Utils
                         }
 
                         img.Border = 15;
-                        img.BorderColor = BaseColor.BLACK;
+                        img.BorderColor = BaseColor.Black;
                         img.BorderWidth = 3f;
 
                         doc.Add(img);

@@ -1,0 +1,89 @@
+using Informer.Core;
+using Informer.Core.Messages;
+using Newtonsoft.Json;
+using System;
+
+namespace Informer
+{
+    /// <summary>
+    /// Запуск Informer: вместо значка в трее и окон сообщения пишутся в консоль
+    /// </summary>
+    internal static class Program
+    {
+        private static void Main()
+        {
+            var publishService = new PublishService();
+            publishService.Subscribe(message => Console.WriteLine(Describe(message)));
+            var bpmClient = new BpmClient();
+            var webSocketChannel = new WebSocketChannel();
+            var dataService = new DataService(
+                publishService,
+                new SignFileService(bpmClient),
+                new EditFileService(webSocketChannel, bpmClient),
+                bpmClient,
+                new CompareVersionsService(webSocketChannel, bpmClient),
+                webSocketChannel);
+            var scanModel = new ScanModel(dataService, publishService);
+            var settingsService = new SettingsService();
+
+            var saved = settingsService.GetSettings();
+            var settings = new Settings { Uri = saved.Uri, AuthType = saved.AuthType, Login = saved.Login, Password = saved.Password };
+            while (!dataService.IsAuth)
+            {
+                if (!settings.Valid)
+                {
+                    AskSettings(settings);
+                    settingsService.SetSettings(settings);
+                }
+                dataService.TryAuth(settings.Uri, settings.AuthType, settings.Login, SettingsService.Decrypt(settings.Password), reconnect: true);
+                if (!dataService.IsAuth)
+                {
+                    Console.WriteLine("Не удалось войти.");
+                    settings = new Settings { Uri = settings.Uri };
+                }
+            }
+
+            Console.WriteLine("Informer запущен. Для выхода нажмите Enter.");
+            Console.ReadLine();
+            scanModel.Dispose();
+            dataService.Dispose();
+        }
+
+        /// <summary>
+        /// Спросить в консоли недостающие настройки входа
+        /// </summary>
+        private static void AskSettings(Settings settings)
+        {
+            if (string.IsNullOrEmpty(settings.Uri))
+            {
+                settings.Uri = Ask("Адрес сервера BPMSoft: ");
+            }
+            settings.AuthType = Ask("Вход (Form или Ntlm) [Form]: ").Equals("Ntlm", StringComparison.OrdinalIgnoreCase) ? AuthType.Ntlm : AuthType.Form;
+            if (settings.AuthType == AuthType.Form)
+            {
+                settings.Login = string.IsNullOrEmpty(settings.Login) ? Ask("Логин: ") : settings.Login;
+                settings.Password = SettingsService.Encrypt(Ask("Пароль: "));
+            }
+        }
+
+        private static string Ask(string prompt)
+        {
+            Console.Write(prompt);
+            var answer = Console.ReadLine();
+            if (answer == null)
+            {
+                Environment.Exit(1);
+            }
+            return answer.Trim();
+        }
+
+        private static string Describe(object message)
+        {
+            if (message is ScanCompletedMessage scan)
+            {
+                return $"{nameof(ScanCompletedMessage)} {scan.Image.Width}x{scan.Image.Height} {scan.CurrentScanner.Name}";
+            }
+            return message.GetType().Name + " " + JsonConvert.SerializeObject(message);
+        }
+    }
+}
