@@ -2,6 +2,7 @@
 // a toast is written as one line to standard output (tag, texts, logo), and what the history removes is written too.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Windows.UI.Notifications;
 
 namespace Microsoft.Toolkit.Uwp.Notifications
@@ -94,7 +95,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         {
             var toast = new ToastNotification();
             customize(toast);
-            var texts = string.Join(" | ", _texts).Replace("\r\n", " ");
+            var texts = Regex.Replace(string.Join(" | ", _texts), @"\s*[\r\n]+\s*", " ");
             Console.WriteLine($"Toast [{toast.Tag}] {texts}" + (_logo == null ? "" : $" (logo {_logo.LocalPath})"));
         }
     }
