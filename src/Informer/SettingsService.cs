@@ -47,7 +47,7 @@ namespace Informer
         /// <summary>
         /// Пользовательский user.config, тот же, что удаляет выход из учётной записи
         /// </summary>
-        private static string UserConfigPath =>
+        public static string UserConfigPath =>
             ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
 
         /// <summary>
