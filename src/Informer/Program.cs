@@ -74,7 +74,7 @@ namespace Informer
             {
                 Environment.Exit(1);
             }
-            return answer.Trim();
+            return answer;
         }
 
         private static string Describe(object message)
