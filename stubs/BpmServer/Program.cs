@@ -142,7 +142,7 @@ async Task Listen(HttpContext context, string login)
             Journal("message from Informer", new { login, text });
         }
     }
-    catch (WebSocketException)
+    catch (Exception)
     {
     }
     sockets.TryRemove(socket, out _);

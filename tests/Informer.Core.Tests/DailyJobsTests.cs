@@ -129,6 +129,7 @@ namespace Informer.Core.Tests
 
                 server.Edit(db => db["Users"][0]["InformerSettings"]["IsCanLogOut"] = true);
                 agent.DataService.Reconnect();
+                Wait.For(() => agent.Messages<WebSocketConnectionStateMessage>().Last().Connected);
                 new SettingsService().SetSettings(new Settings { Uri = server.Uri, AuthType = AuthType.Ntlm });
                 var output = Capture.Console(trayModel.LogOff);
 
