@@ -12,6 +12,7 @@ using System.Text.Json.Nodes;
 var core = args.Contains("--core");
 var builder = WebApplication.CreateBuilder(args.Where(a => a != "--core").ToArray());
 builder.Logging.ClearProviders();
+builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
 app.UseWebSockets();
 
