@@ -49,7 +49,6 @@ JsonNode Load()
     }
 }
 
-
 void Save(JsonNode db) => File.WriteAllText(dbPath, db.ToJsonString(json));
 
 void Journal(string kind, object data)
