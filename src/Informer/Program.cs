@@ -8,22 +8,13 @@ namespace Informer
     /// <summary>
     /// Запуск Informer: вместо значка в трее и окон сообщения пишутся в консоль
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         private static void Main()
         {
             var publishService = new PublishService();
             publishService.Subscribe(message => Console.WriteLine(Describe(message)));
-            var bpmClient = new BpmClient();
-            var webSocketChannel = new WebSocketChannel();
-            var dataService = new DataService(
-                publishService,
-                new SignFileService(bpmClient),
-                new EditFileService(webSocketChannel, bpmClient),
-                bpmClient,
-                new CompareVersionsService(webSocketChannel, bpmClient),
-                webSocketChannel);
-            var scanModel = new ScanModel(dataService, publishService);
+            var (dataService, scanModel) = Join(publishService);
             var settingsService = new SettingsService();
 
             var saved = settingsService.GetSettings();
@@ -47,6 +38,23 @@ namespace Informer
             Console.ReadLine();
             scanModel.Dispose();
             dataService.Dispose();
+        }
+
+        /// <summary>
+        /// Создать сервисы Informer.Core, соединённые так, как просят их конструкторы
+        /// </summary>
+        public static (DataService, ScanModel) Join(IPublishService publishService)
+        {
+            var bpmClient = new BpmClient();
+            var webSocketChannel = new WebSocketChannel();
+            var dataService = new DataService(
+                publishService,
+                new SignFileService(bpmClient),
+                new EditFileService(webSocketChannel, bpmClient),
+                bpmClient,
+                new CompareVersionsService(webSocketChannel, bpmClient),
+                webSocketChannel);
+            return (dataService, new ScanModel(dataService, publishService));
         }
 
         /// <summary>

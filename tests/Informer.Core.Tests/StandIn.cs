@@ -125,11 +125,7 @@ namespace Informer.Core.Tests
                     _messages.Add(message);
                 }
             });
-            var bpmClient = new BpmClient();
-            var webSocketChannel = new WebSocketChannel();
-            DataService = new DataService(publishService, new SignFileService(bpmClient), new EditFileService(webSocketChannel, bpmClient),
-                bpmClient, new CompareVersionsService(webSocketChannel, bpmClient), webSocketChannel);
-            ScanModel = new ScanModel(DataService, publishService);
+            (DataService, ScanModel) = Program.Join(publishService);
         }
 
         public DataService DataService { get; }
