@@ -46,7 +46,7 @@ namespace Informer.Core.Tests
         public void SignFileUploadsASignatureOfTheFileWithAStoredCertificateAndAnErrorForAnUnknownOne()
         {
             var certificate = new X509Certificate2(CertificatePath, "informer");
-            var certificateFile = Path.GetTempFileName();
+            var certificateFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cer");
             File.WriteAllBytes(certificateFile, certificate.Export(X509ContentType.Cert));
             CertMgr($"-add -c My \"{certificateFile}\"");
             CertMgr($"-importKey -c -p informer My \"{CertificatePath}\"");
@@ -70,7 +70,11 @@ namespace Informer.Core.Tests
             }
             finally
             {
-                CertMgr($"-del -c My {certificate.Thumbprint}");
+                using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(certificate);
+                }
                 File.Delete(certificateFile);
             }
         }
