@@ -14,14 +14,14 @@ namespace Informer
         {
             var publishService = new PublishService();
             publishService.Subscribe(message => Console.WriteLine(Describe(message)));
-            var (dataService, scanModel) = Join(publishService);
+            var (dataService, scanModel, trayModel) = Join(publishService);
             var settingsService = new SettingsService();
 
             var saved = settingsService.GetSettings();
             var settings = new Settings { Uri = saved.Uri, AuthType = saved.AuthType, Login = saved.Login, Password = saved.Password };
             while (!dataService.IsAuth)
             {
-                if (!settings.Valid)
+                while (!settings.Valid)
                 {
                     AskSettings(settings);
                     settingsService.SetSettings(settings);
@@ -35,7 +35,32 @@ namespace Informer
             }
 
             Console.WriteLine("Informer запущен. Для выхода нажмите Enter.");
-            Console.ReadLine();
+            string line;
+            while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+            {
+                var words = line.Split(' ');
+                switch (words[0])
+                {
+                    case "again":
+                        dataService.ShowNotificationsAgain();
+                        break;
+                    case "postpone":
+                        dataService.PostponeNotifications(dataService.PostponeNotificationsMinutes);
+                        break;
+                    case "inwork" when words.Length == 2 && Guid.TryParse(words[1], out var activityId):
+                        dataService.InWork(activityId);
+                        break;
+                    case "log" when words.Length == 3 && (words[2] == "on" || words[2] == "off"):
+                        Console.WriteLine(dataService.SetSettingsLog(words[1], words[2] == "on", out var error) ? "Настройки лога приняты." : error);
+                        break;
+                    case "logoff":
+                        trayModel.LogOff();
+                        break;
+                    default:
+                        Console.WriteLine("Команды: again, postpone, inwork ID, log ПУТЬ on|off, logoff; пустая строка — выход.");
+                        break;
+                }
+            }
             scanModel.Dispose();
             dataService.Dispose();
         }
@@ -43,7 +68,7 @@ namespace Informer
         /// <summary>
         /// Создать сервисы Informer.Core, соединённые так, как просят их конструкторы
         /// </summary>
-        public static (DataService, ScanModel) Join(IPublishService publishService)
+        public static (DataService, ScanModel, TrayModel) Join(IPublishService publishService)
         {
             var bpmClient = new BpmClient();
             var webSocketChannel = new WebSocketChannel();
@@ -54,7 +79,7 @@ namespace Informer
                 bpmClient,
                 new CompareVersionsService(webSocketChannel, bpmClient),
                 webSocketChannel);
-            return (dataService, new ScanModel(dataService, publishService));
+            return (dataService, new ScanModel(dataService, publishService), new TrayModel(publishService, dataService));
         }
 
         /// <summary>

@@ -122,16 +122,15 @@ namespace Informer.Core.Tests
             {
                 server.Edit(db => db["Users"][0]["InformerSettings"]["IsCanLogOut"] = false);
                 agent.SignIn(server);
-                var trayModel = new TrayModel(null, agent.DataService);
 
-                Assert.Contains("Вы не можете выйти!", Capture.Console(trayModel.LogOff));
+                Assert.Contains("Вы не можете выйти!", Capture.Console(agent.TrayModel.LogOff));
                 Assert.True(agent.DataService.IsAuth);
 
                 server.Edit(db => db["Users"][0]["InformerSettings"]["IsCanLogOut"] = true);
                 agent.DataService.Reconnect();
                 Wait.For(() => agent.Messages<WebSocketConnectionStateMessage>().Last().Connected);
                 new SettingsService().SetSettings(new Settings { Uri = server.Uri, AuthType = AuthType.Ntlm });
-                var output = Capture.Console(trayModel.LogOff);
+                var output = Capture.Console(agent.TrayModel.LogOff);
 
                 Assert.False(agent.DataService.IsAuth);
                 Assert.Single(agent.Messages<NeedAuthMessage>());

@@ -125,12 +125,14 @@ namespace Informer.Core.Tests
                     _messages.Add(message);
                 }
             });
-            (DataService, ScanModel) = Program.Join(publishService);
+            (DataService, ScanModel, TrayModel) = Program.Join(publishService);
         }
 
         public DataService DataService { get; }
 
         public ScanModel ScanModel { get; }
+
+        public TrayModel TrayModel { get; }
 
         public List<T> Messages<T>()
         {
