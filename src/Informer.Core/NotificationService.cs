@@ -23,7 +23,7 @@ namespace Informer.Core
             _showNowId = new List<Guid>();
             var pathCurrDir = Directory.GetCurrentDirectory();
             var pathActiv = Directory.GetParent(pathCurrDir);
-            var pathClassLib = pathActiv.Parent.Parent.FullName;
+            var pathClassLib = pathActiv?.Parent?.Parent?.FullName ?? pathCurrDir;
             _fullPathAlarm = Path.Combine(pathClassLib, @"Resources\Images\warning-triangle.png");
         }
 
@@ -143,7 +143,7 @@ namespace Informer.Core
                     var display = activity.DueDate.ToUniversalTime();
                     DateTime dueDate = display.ToUniversalTime();
                     DateTime utcDate = DateTime.UtcNow.ToUniversalTime();
-                    int totalTime = dueDate.TimeOfDay.Minutes - utcDate.TimeOfDay.Minutes;
+                    int totalTime = (int)(dueDate - utcDate).TotalMinutes;
                     if (dueDate.Date == utcDate.Date)
                     {
                         if (dueDate.TimeOfDay.Hours == utcDate.TimeOfDay.Hours)
@@ -169,10 +169,9 @@ namespace Informer.Core
                     
                     if(activity.NotificationType == ActivityNotificationState.New)
                     {
-                        if (dueDate.Date == utcDate.Date)
+                        if (totalTime >= 30 && totalTime < 31)
                         {
-                            if (dueDate.TimeOfDay.Hours == utcDate.TimeOfDay.Hours 
-                                && totalTime >= 30 && totalTime < 31 && !_show30minId.Contains(activity.Id))
+                            if (!_show30minId.Contains(activity.Id))
                             {
                                 _show30minId.Add(activity.Id);
                                 CreateNotification(new NotificationContent

@@ -171,6 +171,7 @@ namespace Informer.Core
 
                 switch (queryResult.Code)
                 {
+                    case ResponseResultCode.GatewayTimeout:
                     case ResponseResultCode.Error:
                         errorExist = true;
                         break;

@@ -29,8 +29,8 @@ namespace Informer.Core
             {
                 SignedCms signedCms = new SignedCms(content, detached: true);
                 signedCms.Decode(currentSignatureBytes);
-                result.Certificate = signedCms.Certificates[0];
-                signedCms.CheckSignature(verifySignatureOnly: true);
+                result.Certificate = signedCms.SignerInfos[0].Certificate;
+                signedCms.CheckSignature(verifySignatureOnly: false);
                 signedCms.Certificates[0].Verify();
                 result.Success = true;
             }

@@ -76,7 +76,7 @@ namespace Informer.Core
         /// <summary>
         /// Получаем ответ для подключения
         /// </summary>
-        private async void GetHubResponseAsync()
+        private async Task GetHubResponseAsync()
         {
             HttpClient client = new HttpClient(new HttpClientHandler
             {
@@ -84,6 +84,7 @@ namespace Informer.Core
             });
 
             HttpResponseMessage response = await client.PostAsync(_dataService.UserSettings.WebSocketServiceUrl + "/negotiate?negotiateVersion=1", null);
+            response.EnsureSuccessStatusCode();
 
             string responseString = await response.Content.ReadAsStringAsync();
             _hubResponse = JsonConvert.DeserializeObject<HubResponse>(responseString);
@@ -109,7 +110,7 @@ namespace Informer.Core
             }
             else
             {
-                var task = Task.Run(() => { GetHubResponseAsync(); });
+                var task = Task.Run(() => GetHubResponseAsync());
                 do
                 {
                     task.Wait();

@@ -21,24 +21,42 @@ namespace Informer.Core.Tests
         private static readonly string CertificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "informer-test.pfx");
 
         [Fact]
-        public void RunVerifySendsSuccessForTheSignedFileAndFailureForAChangedOne()
+        public void RunVerifyTellsTheSignersCertificateAndSucceedsOnlyForATrustedSignatureOfTheFile()
         {
+            var certificate = new X509Certificate2(CertificatePath, "informer");
             using (var server = new StandInServer())
             using (var agent = new Agent())
+            using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 agent.SignIn(server);
-                var certificate = new X509Certificate2(CertificatePath, "informer");
                 var signature = Convert.ToBase64String(SignFileService.Sign(certificate, File.ReadAllBytes(Path.Combine(server.DataDir, "files", FirstFile))));
+                trusted.Open(OpenFlags.ReadWrite);
 
                 server.SendToInformer("RunVerify", new RunVerifyMessage { EntitySchemaUId = "DocumentFile", FileId = FirstFile, DataString = signature });
-                server.SendToInformer("RunVerify", new RunVerifyMessage { EntitySchemaUId = "DocumentFile", FileId = SecondFile, DataString = signature });
+                var chainSignature = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "informer-chain-signature.p7s")));
+                server.SendToInformer("RunVerify", new RunVerifyMessage { EntitySchemaUId = "DocumentFile", FileId = FirstFile, DataString = chainSignature });
+                server.Journal("VerifyResult", 2);
+                trusted.Add(certificate);
+                try
+                {
+                    server.SendToInformer("RunVerify", new RunVerifyMessage { EntitySchemaUId = "DocumentFile", FileId = FirstFile, DataString = signature });
+                    server.SendToInformer("RunVerify", new RunVerifyMessage { EntitySchemaUId = "DocumentFile", FileId = SecondFile, DataString = signature });
+                    var results = server.Journal("VerifyResult", 4).Select(e => e["data"]["body"]).ToList();
 
-                var results = server.Journal("VerifyResult", 2).Select(e => e["data"]["body"]).ToList();
-                Assert.Equal(FirstFile, (string)results[0]["fileId"]);
-                Assert.True((bool)results[0]["verifyResult"]["Success"]);
-                Assert.Equal(Convert.ToBase64String(certificate.RawData), (string)results[0]["verifyResult"]["Certificate"]["RawData"]);
-                Assert.False((bool)results[1]["verifyResult"]["Success"]);
-                Assert.NotEmpty((string)results[1]["verifyResult"]["ErrorMessage"]);
+                    Assert.False((bool)results[0]["verifyResult"]["Success"]);
+                    Assert.NotEmpty((string)results[0]["verifyResult"]["ErrorMessage"]);
+                    var signer = new X509Certificate2(Convert.FromBase64String((string)results[1]["verifyResult"]["Certificate"]["RawData"]));
+                    Assert.StartsWith("CN=Informer Test Signer", signer.Subject);
+                    Assert.Equal(FirstFile, (string)results[2]["fileId"]);
+                    Assert.True((bool)results[2]["verifyResult"]["Success"]);
+                    Assert.Equal(Convert.ToBase64String(certificate.RawData), (string)results[2]["verifyResult"]["Certificate"]["RawData"]);
+                    Assert.False((bool)results[3]["verifyResult"]["Success"]);
+                    Assert.NotEmpty((string)results[3]["verifyResult"]["ErrorMessage"]);
+                }
+                finally
+                {
+                    trusted.Remove(certificate);
+                }
             }
         }
 

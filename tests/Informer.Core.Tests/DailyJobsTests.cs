@@ -29,7 +29,7 @@ namespace Informer.Core.Tests
         }
 
         [Fact]
-        public void ToastRoundsShowTheSummaryFirstThenNewOverdueAndRemovedTasks()
+        public void ToastRoundsShowTheSummaryFirstThenNewOverdueDueInHalfAnHourAndRemovedTasks()
         {
             using (var server = new StandInServer())
             using (var agent = new Agent())
@@ -40,6 +40,7 @@ namespace Informer.Core.Tests
                 {
                     ((JArray)db["Activities"]).Add(Task("08", "Новая задача", new DateTime(2099, 1, 1)));
                     ((JArray)db["Activities"]).Add(Task("09", "Просроченная задача", new DateTime(2026, 1, 1)));
+                    ((JArray)db["Activities"]).Add(Task("10", "Задача через полчаса", DateTime.Now.AddSeconds(1830)));
                     db["Activities"][2]["Status"] = Constants.ActivityStatus.Completed.ToString();
                 });
 
@@ -49,9 +50,10 @@ namespace Informer.Core.Tests
                 Assert.Equal("Toast [] У вас есть невыполненные задачи | У вас 3 невыполненные задачи. Из них 1 просроченная!", first.Trim());
                 Assert.Contains($"Toast [{TaskId}08] Новая задача | Просмотрите задачу", second);
                 Assert.Contains($"Toast [{TaskId}09] Просроченная задача | Просрочено!", second);
+                Assert.Contains($"Toast [{TaskId}10] Задача через полчаса | До завершения задачи осталось 30мин!", second);
                 Assert.Contains($"Toast [{TaskId}03] removed", second);
-                Assert.Equal(3, second.Trim().Split('\n').Length);
-                Assert.Contains("У вас 4 невыполненные задачи. Из них 2 просроченные!", unperformed);
+                Assert.Equal(4, second.Trim().Split('\n').Length);
+                Assert.Contains("У вас 5 невыполненных задач. Из них 2 просроченные!", unperformed);
             }
         }
 

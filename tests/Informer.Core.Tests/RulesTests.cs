@@ -28,6 +28,23 @@ namespace Informer.Core.Tests
             Assert.Contains("У вас есть невыполненные задачи | " + text, output);
         }
 
+        [Fact]
+        public void ToastsWorkWhenInformerStartsInTheRootFolder()
+        {
+            var folder = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetPathRoot(folder));
+            try
+            {
+                var output = Capture.Console(() => new NotificationService().CreateUnperformed(new List<IActivity>()));
+
+                Assert.Contains("У вас 0 невыполненных задач", output);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+            }
+        }
+
         [Theory]
         [InlineData(AuthType.Form, "http://bpm", "user", "secret", true)]
         [InlineData(AuthType.Form, "http://bpm", "user", "", false)]

@@ -1,6 +1,10 @@
 using Informer.Core.Messages;
 using System;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Informer.Core.Tests
@@ -66,6 +70,50 @@ namespace Informer.Core.Tests
                 Assert.Equal(server.Uri + "/msgHub", agent.DataService.UserSettings.WebSocketServiceUrl);
                 Assert.Equal(1, agent.DataService.TimerValueHour);
                 Assert.Equal(StandInServer.Login, (string)server.Journal("socket")[0]["data"]["login"]);
+            }
+        }
+
+        [Fact]
+        public void CoreServerWhoseHubRefusesToNegotiateEndsTheSignInWithAnError()
+        {
+            var uri = "http://127.0.0.1:" + StandInServer.FreePort();
+            using (var server = new HttpListener())
+            using (var agent = new Agent())
+            {
+                server.Prefixes.Add(uri + "/");
+                server.Start();
+                ThreadPool.QueueUserWorkItem(_ => AnswerWithoutHub(server, uri));
+
+                var signIn = Task.Run(() => agent.DataService.TryAuth(uri, AuthType.Form, StandInServer.Login, "Supervisor"));
+
+                Assert.Throws<AggregateException>(() => signIn.Wait(TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        /// <summary>
+        /// A .NET Core BPMSoft that signs in, gives its page and Informer's settings, and answers 404 to everything else, its hub's negotiate too.
+        /// </summary>
+        private static void AnswerWithoutHub(HttpListener server, string uri)
+        {
+            try
+            {
+                while (true)
+                {
+                    var context = server.GetContext();
+                    var path = context.Request.Url.AbsolutePath;
+                    var text = path.EndsWith("/Login") ? "{\"Code\":0}"
+                        : path == "/Shell/" ? $"var sysValues = {{\"CURRENT_USER_CONTACT\":{{\"value\":\"{StandInServer.ContactId}\",\"displayValue\":\"\"}}}};\nBPMSoft.serviceUrl = \"{uri}/msgHub\";"
+                        : path.EndsWith("/GetSettingsByUser") ? $"{{\"GetSettingsByUserResult\":{{\"Id\":\"{Guid.NewGuid()}\"}}}}"
+                        : "";
+                    context.Response.StatusCode = text.Length == 0 ? 404 : 200;
+                    var bytes = Encoding.UTF8.GetBytes(text);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }
+            catch (Exception) when (!server.IsListening)
+            {
+                // the test is over
             }
         }
 

@@ -26,15 +26,21 @@ namespace Informer.Core.Tests
         public StandInServer(bool core = false)
         {
             _core = core;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = FreePort();
             DataDir = Path.Combine(Path.GetTempPath(), "bpm-" + Guid.NewGuid().ToString("N"));
             Start();
         }
 
         public string Uri => "http://127.0.0.1:" + _port;
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public string DataDir { get; }
 
