@@ -24,7 +24,7 @@ namespace Informer.Core
         private readonly IPublishService _publishService;
         private string _bpmUri;
         private readonly BpmClient _bpmClient;
-        private IWsMessageHadler _wsMessageHandler;
+        private IWsMessageHandler _wsMessageHandler;
         private WebSocketChannel _webSocketChannel;
         private readonly EditFileService _editFileService;
         private readonly SignFileService _signFileService;
@@ -65,7 +65,7 @@ namespace Informer.Core
             _webSocketChannel = webSocketChannel;
         }
 
-        public void Subscribe(IWsMessageHadler wsMessageHandler)
+        public void Subscribe(IWsMessageHandler wsMessageHandler)
         {
             _wsMessageHandler = wsMessageHandler;
         }

@@ -31,7 +31,7 @@ namespace Informer.Core
         /// Подписка обработчика сообщений
         /// </summary>
         /// <param name="wsMessageHandler">Обработчик сообщений</param>
-        void Subscribe(IWsMessageHadler wsMessageHandler);
+        void Subscribe(IWsMessageHandler wsMessageHandler);
 
         SendQueryResult<string> SendFile(string url, Stream stream);
 

@@ -3,7 +3,7 @@ namespace Informer.Core
     /// <summary>
     /// Обработчик сообщений от вебсокета
     /// </summary>
-    public interface IWsMessageHadler
+    public interface IWsMessageHandler
     {
         /// <summary>
         /// Обработать сообщение

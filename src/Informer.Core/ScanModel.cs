@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Informer.Core
 {
-    public class ScanModel : IWsMessageHadler, IDisposable
+    public class ScanModel : IWsMessageHandler, IDisposable
     {
         private const string DocumentFileSсhemaName = "DocumentFile";
         private const string TempDocumentFileSchemaName = "TempDocumentFile";
