@@ -11,7 +11,7 @@ namespace Informer.Core
 {
     public class ScanModel : IWsMessageHandler, IDisposable
     {
-        private const string DocumentFileSсhemaName = "DocumentFile";
+        private const string DocumentFileSchemaName = "DocumentFile";
         private const string TempDocumentFileSchemaName = "TempDocumentFile";
         private const string DocumentFileParentColumnName = "Document";
         private const string TempDocumentFileParentColumnName = "Document";
@@ -86,7 +86,7 @@ namespace Informer.Core
         {
             var result = new List<ScanDevice>();
 
-            if ((object)_twain != null && _twain.SourcesCount > 0)
+            if (_twain != null && _twain.SourcesCount > 0)
             {
                 for (int i = 0; i < _twain.SourcesCount; i++)
                 {
@@ -123,7 +123,7 @@ namespace Informer.Core
             string parentColumnName;
             if (isDirect)
             {
-                schemaName = DocumentFileSсhemaName;
+                schemaName = DocumentFileSchemaName;
                 parentColumnName = DocumentFileParentColumnName;
             }
             else
@@ -134,9 +134,7 @@ namespace Informer.Core
 
             string url = $@"/0/rest/ValmevioFileApiService/Upload?fileapi15196482484998&totalFileLength={streamSource.Length}&fileId={file.Id}&mimeType={mimeType}&columnName=Data&fileName={file.Name}&parentColumnName={parentColumnName}&parentColumnValue={documentId.ToString()}&entitySchemaName={schemaName}";
 
-            var result = _dataService.SendFile(url, streamSource);
-
-            return result;
+            return _dataService.SendFile(url, streamSource);
         }
 
         private SendQueryResult<string> SendPdfFile(ScanFileInfoClass fileInfo, Guid documentId, ObservableCollection<ScanImage> scanImageList, bool isDirect)
