@@ -45,7 +45,7 @@ namespace Informer.Core
         public bool IsLogEnabled { get; private set; }
         public bool IsNetFramework { get; private set; } = true;
         private Timer _timer;
-        private Timer _timerN;
+        private Timer _timerUnperformed;
         private DateTime _notNotifyUntil;
 
         public DataService(
@@ -77,9 +77,7 @@ namespace Informer.Core
 
         public SendQueryResult<string> SendQuery(string url, string message)
         {
-            var result = _bpmClient.SendRequest(url, message);
-            
-            return result;
+            return _bpmClient.SendRequest(url, message);
         }
 
         public IList<IActivity> GetActivities()
@@ -419,9 +417,9 @@ namespace Informer.Core
             return userSettings;
         }
 
-        private string GetInitPage(bool IsNetFramework)
+        private string GetInitPage(bool isNetFramework)
         {
-           var response = _bpmClient.GetInitPage(IsNetFramework);
+           var response = _bpmClient.GetInitPage(isNetFramework);
            return response.Response;
         }
 
@@ -488,7 +486,7 @@ namespace Informer.Core
                 if (result == AuthCode.InCorrectLoginPassword)
                 {
                     StopTimer();
-                    StopTimerN();
+                    StopTimerUnperformed();
                     LogOff();
                 }
                 if (result == AuthCode.ServerUnavailable & reconnect)
@@ -498,7 +496,7 @@ namespace Informer.Core
                 if (IsAuth)
                 {
                     StartTimer(new TimeSpan(0,0,10));
-                    StartTimerN(TimerValueHour * 60 * 60 * 1000);
+                    StartTimerUnperformed(TimerValueHour * 60 * 60 * 1000);
                     _notification = new NotificationService();
                 }
             } while (reconnect && result == AuthCode.ServerUnavailable);
@@ -650,7 +648,7 @@ namespace Informer.Core
                 if (IsCanLogOut || !IsCanLogOut && IsAdmin)
                 {
                     StopTimer();
-                    StopTimerN();
+                    StopTimerUnperformed();
                     IsAuth = false;
                     _bpmUri = "";
                     _webSocketChannel?.StopListener();
@@ -681,10 +679,10 @@ namespace Informer.Core
             _timer = new Timer(ShowNotifications, _timer, 100_000, (int)interval.TotalMilliseconds);
         }
 
-        public void StartTimerN(int interval)
+        public void StartTimerUnperformed(int interval)
         {
-            StopTimerN();
-            _timerN = new Timer(ShowNotificationUnperformed, _timerN, interval, interval);
+            StopTimerUnperformed();
+            _timerUnperformed = new Timer(ShowNotificationUnperformed, _timerUnperformed, interval, interval);
         }
 
         private void StopTimer()
@@ -695,12 +693,12 @@ namespace Informer.Core
             _timer = null;
         }
 
-        private void StopTimerN()
+        private void StopTimerUnperformed()
         {
-            if (_timerN == null) return;
-            _timerN.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-            _timerN.Dispose();
-            _timerN = null;
+            if (_timerUnperformed == null) return;
+            _timerUnperformed.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _timerUnperformed.Dispose();
+            _timerUnperformed = null;
         }
 
         public void ShowNotificationsAgain()
