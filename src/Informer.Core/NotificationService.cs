@@ -140,9 +140,8 @@ namespace Informer.Core
             {
                 foreach (var activity in list)
                 {
-                    var display = activity.DueDate.ToUniversalTime();
-                    DateTime dueDate = display.ToUniversalTime();
-                    DateTime utcDate = DateTime.UtcNow.ToUniversalTime();
+                    DateTime dueDate = activity.DueDate.ToUniversalTime();
+                    DateTime utcDate = DateTime.UtcNow;
                     int totalTime = (int)(dueDate - utcDate).TotalMinutes;
                     if (dueDate.Date == utcDate.Date)
                     {
