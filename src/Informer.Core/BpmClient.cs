@@ -17,7 +17,7 @@ namespace Informer.Core
         /// <summary>
         /// Адрес сервера
         /// </summary>
-        public string _bpmUri;
+        public string BpmUri;
 
         private string _login;
         private string _password;
@@ -35,7 +35,7 @@ namespace Informer.Core
 
         public void Init(string bpmUri, string login, string password)
         {
-            _bpmUri = bpmUri?.TrimEnd('/');
+            BpmUri = bpmUri?.TrimEnd('/');
             _login = login;
             _password = password;
             Cookie = new CookieContainer();
@@ -52,7 +52,7 @@ namespace Informer.Core
         public AuthCode FormLogin()
         {
             var body = JsonConvert.SerializeObject(new { UserName = _login, UserPassword = _password });
-            var response = Send("POST", _bpmUri + "/ServiceModel/AuthService.svc/Login", Encoding.UTF8.GetBytes(body), "application/json");
+            var response = Send("POST", BpmUri + "/ServiceModel/AuthService.svc/Login", Encoding.UTF8.GetBytes(body), "application/json");
             if (response.Response == null)
             {
                 return AuthCode.ServerUnavailable;
@@ -74,18 +74,18 @@ namespace Informer.Core
 
         public AuthCode NtlmLogin()
         {
-            var response = Send("GET", _bpmUri + "/Login/NuiLogin.aspx?ntlmlogin", null, null, useDefaultCredentials: true);
+            var response = Send("GET", BpmUri + "/Login/NuiLogin.aspx?ntlmlogin", null, null, useDefaultCredentials: true);
             if (response.Response == null)
             {
                 return AuthCode.ServerUnavailable;
             }
-            var signedIn = Cookie.GetCookies(new Uri(_bpmUri))[".ASPXAUTH"] != null;
+            var signedIn = Cookie.GetCookies(new Uri(BpmUri))[".ASPXAUTH"] != null;
             return response.Code == ResponseResultCode.Success && signedIn ? AuthCode.Success : AuthCode.Error;
         }
 
         public SendQueryResult<string> GetInitPage(bool isNetFramework)
         {
-            return ToText(Send("GET", _bpmUri + (isNetFramework ? "/0/Nui/ViewModule.aspx" : "/Shell/"), null, null));
+            return ToText(Send("GET", BpmUri + (isNetFramework ? "/0/Nui/ViewModule.aspx" : "/Shell/"), null, null));
         }
 
         public SendQueryResult<AdminRoleDto> CheckUserInAdminRole()
@@ -183,10 +183,10 @@ namespace Informer.Core
         {
             if (url.StartsWith("/"))
             {
-                url = _bpmUri + url;
+                url = BpmUri + url;
             }
-            return !_isNetFramework && url.StartsWith(_bpmUri + "/0/", StringComparison.OrdinalIgnoreCase)
-                ? _bpmUri + url.Substring(_bpmUri.Length + 2)
+            return !_isNetFramework && url.StartsWith(BpmUri + "/0/", StringComparison.OrdinalIgnoreCase)
+                ? BpmUri + url.Substring(BpmUri.Length + 2)
                 : url;
         }
 

@@ -1,5 +1,4 @@
 using Informer.Core.Messages;
-using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using SuperSocket.ClientEngine;
 using WebSocket4Net;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 using Task = System.Threading.Tasks.Task;
 using System.Windows;
 
@@ -97,7 +95,7 @@ namespace Informer.Core
         private void CreateWebsocket()
         {
             List<KeyValuePair<string, string>> cookiesList = new List<KeyValuePair<string, string>>();
-            Uri bpmUri = new Uri(_bpmClient._bpmUri);
+            Uri bpmUri = new Uri(_bpmClient.BpmUri);
 
             //если не вызывать метод GetCookies, не будут отправлены куки в разных ваирнатах тут было пусто
             CookieCollection cookieCollection = _bpmClient.Cookie.GetCookies(bpmUri);
@@ -133,7 +131,7 @@ namespace Informer.Core
             }
             else ssl = SslProtocols.None;
 
-            Log("wsServiceUri " + wsServiceUri.ToString());
+            Log("wsServiceUri " + wsServiceUri);
             Websocket = new WebSocket(wsServiceUri, "", cookiesList, null, "", "",
                 WebSocketVersion.None, null, ssl, 0) ;
             Websocket.AutoSendPingInterval = 10;
