@@ -1,4 +1,3 @@
-using Informer.Core;
 using Microsoft.Office.Interop.Word;
 using Newtonsoft.Json;
 using System;
@@ -40,7 +39,7 @@ namespace Informer.Core
 
                 var wordApplication = new ApplicationClass();
                 var documents = wordApplication.Documents;
-                object range = localFilePath;
+                object fileName = localFilePath;
                 object confirmConversions = Type.Missing;
                 object readOnly = Type.Missing;
                 object addToRecentFiles = Type.Missing;
@@ -58,7 +57,7 @@ namespace Informer.Core
                 object xmlTransform = Type.Missing;
 
                 documents.Open(
-                    ref range,
+                    ref fileName,
                     ref confirmConversions,
                     ref readOnly,
                     ref addToRecentFiles,
