@@ -108,13 +108,7 @@ namespace Informer.Core
             }
             else
             {
-                var task = Task.Run(() => GetHubResponseAsync());
-                do
-                {
-                    task.Wait();
-                    Thread.Sleep(1000);
-                }
-                while (_hubResponse == null);
+                Task.Run(() => GetHubResponseAsync()).Wait();
                 var pattern = "https?://";
                 wsServiceUri = Regex.Replace(_dataService.UserSettings.WebSocketServiceUrl, pattern, match => match.Value.StartsWith("https://") ? "wss://" : "ws://") + "?id=" + _hubResponse.connectionToken;                
             }
